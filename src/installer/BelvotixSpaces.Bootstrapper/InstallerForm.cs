@@ -117,9 +117,9 @@ internal sealed class InstallerForm : Form
 
     private async Task ExtractPayloadAsync(string destination, CancellationToken token)
     {
-        await using var input = Assembly.GetExecutingAssembly().GetManifestResourceStream("Belvotix Spaces.msi")
+        using var input = Assembly.GetExecutingAssembly().GetManifestResourceStream("Belvotix Spaces.msi")
             ?? throw new FileNotFoundException("Embedded MSI payload is missing.");
-        await using var output = new FileStream(destination, FileMode.CreateNew, FileAccess.Write, FileShare.None);
+        using var output = new FileStream(destination, FileMode.CreateNew, FileAccess.Write, FileShare.None);
         var buffer = new byte[64 * 1024];
         long copied = 0;
         int read;

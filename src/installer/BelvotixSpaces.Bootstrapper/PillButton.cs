@@ -8,7 +8,7 @@ internal sealed class PillButton : Control
 
     public PillButton(string text)
     {
-        SetStyle(ControlStyles.Selectable, true);
+        SetStyle(ControlStyles.Selectable | ControlStyles.SupportsTransparentBackColor, true);
         Text = text;
         Cursor = Cursors.Hand;
         DoubleBuffered = true;
@@ -42,7 +42,7 @@ internal sealed class CloseIconButton : Control
 {
     public CloseIconButton()
     {
-        SetStyle(ControlStyles.Selectable, true);
+        SetStyle(ControlStyles.Selectable | ControlStyles.SupportsTransparentBackColor, true);
         BackColor = Color.Transparent;
         Cursor = Cursors.Hand;
         DoubleBuffered = true;
