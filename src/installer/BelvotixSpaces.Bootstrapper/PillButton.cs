@@ -20,11 +20,11 @@ internal sealed class PillButton : Control
     {
         base.OnResize(e);
         using var path = new GraphicsPath();
-        var r = Height;
-        path.AddArc(0, 0, r, r, 180, 90);
-        path.AddArc(Width - r, 0, r, r, 270, 90);
-        path.AddArc(Width - r, Height - r, r, r, 0, 90);
-        path.AddArc(0, Height - r, r, r, 90, 90);
+        var diameter = Height;
+        path.AddArc(0, 0, diameter, diameter, 180, 90);
+        path.AddArc(Width - diameter, 0, diameter, diameter, 270, 90);
+        path.AddArc(Width - diameter, Height - diameter, diameter, diameter, 0, 90);
+        path.AddArc(0, Height - diameter, diameter, diameter, 90, 90);
         path.CloseFigure();
         Region = new Region(path);
     }

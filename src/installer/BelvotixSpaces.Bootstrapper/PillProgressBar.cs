@@ -16,11 +16,11 @@ internal sealed class PillProgressBar : Control
     {
         base.OnResize(e);
         using var path = new GraphicsPath();
-        var radius = Height;
-        path.AddArc(0, 0, radius, radius, 180, 90);
-        path.AddArc(Width - radius, 0, radius, radius, 270, 90);
-        path.AddArc(Width - radius, Height - radius, radius, radius, 0, 90);
-        path.AddArc(0, Height - radius, radius, radius, 90, 90);
+        var diameter = Height;
+        path.AddArc(0, 0, diameter, diameter, 180, 90);
+        path.AddArc(Width - diameter, 0, diameter, diameter, 270, 90);
+        path.AddArc(Width - diameter, Height - diameter, diameter, diameter, 0, 90);
+        path.AddArc(0, Height - diameter, diameter, diameter, 90, 90);
         path.CloseFigure();
         Region = new Region(path);
     }
