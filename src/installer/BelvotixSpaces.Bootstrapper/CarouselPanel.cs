@@ -47,8 +47,7 @@ internal sealed class CarouselPanel : Panel
         if (blend > 0)
         {
             using var fade = new System.Drawing.Imaging.ImageAttributes();
-            var matrix = new System.Drawing.Imaging.ColorMatrix { Matrix33 = blend };
-            fade.SetColorMatrix(matrix);
+            fade.SetColorMatrix(new System.Drawing.Imaging.ColorMatrix { Matrix33 = blend });
             e.Graphics.DrawImage(second, firstRect, 0, 0, second.Width, second.Height, GraphicsUnit.Pixel, fade);
         }
     }

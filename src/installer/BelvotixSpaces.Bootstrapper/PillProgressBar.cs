@@ -29,7 +29,7 @@ internal sealed class PillProgressBar : Control
     {
         using var track = new SolidBrush(Color.FromArgb(228, 228, 228));
         using var fill = new SolidBrush(Color.FromArgb(18, 18, 18));
-        e.Graphics.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+        e.Graphics.SmoothingMode = SmoothingMode.AntiAlias;
         e.Graphics.FillRoundedRectangle(track, ClientRectangle, Height / 2);
         var filled = new Rectangle(0, 0, Math.Max(Height, Width * value / 100), Height);
         e.Graphics.FillRoundedRectangle(fill, filled, Height / 2);
